@@ -45,7 +45,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                     }
                     
                     // Form fields are copied only from files that have a form.
-                    PRAcroForm form = reader.AcroForm;
+                    PrAcroForm form = reader.AcroForm;
                     if (form != null)
                     {
                         writer.CopyAcroForm(reader);

@@ -6,7 +6,6 @@ using Soneta.Business.UI;
 using Soneta.Deklaracje;
 using Soneta.Deklaracje.PIT;
 using Soneta.Deklaracje.ZUS;
-using Soneta.Kasa;
 using Soneta.Types;
 using System;
 using System.Data;

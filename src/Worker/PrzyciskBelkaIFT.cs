@@ -2,6 +2,10 @@ using Soneta.Business;
 using Soneta.Business.App;
 using Soneta.Types;
 using System;
+using Soneta.Deklaracje.PIT;
+using enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker;
+
+[assembly: Worker(typeof(PrzyciskBelkaIFT), typeof(IFT1R))]
 
 namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
 {

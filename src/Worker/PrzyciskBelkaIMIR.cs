@@ -2,6 +2,10 @@ using Soneta.Business;
 using Soneta.Business.App;
 using Soneta.Types;
 using System;
+using Soneta.Deklaracje.ZUS;
+using enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker;
+
+[assembly: Worker(typeof(PrzyciskBelkaIMIR), typeof(RMUA))]
 
 namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
 {

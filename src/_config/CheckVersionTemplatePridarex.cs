@@ -1,5 +1,8 @@
 using Soneta.Business;
 using Soneta.Business.App;
+using enova365.Pridarex.GeneratorWydrukPIT._dodatek._config;
+
+[assembly: Service(typeof(ILoginListener), typeof(CheckVersionTemplatePridarex))]
 
 namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek._config
 {

@@ -3,6 +3,7 @@ using iTextSharp.text.pdf;
 using Org.BouncyCastle.Security;
 using System;
 using System.Collections;
+using System.util;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -33,12 +34,12 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker.Podpisy
             if (withSign) signatureAppearance.SetVisibleSignature(new iTextSharp.text.Rectangle(10, 10, 110, 60), 1, null);
             signatureAppearance.SetCrypto(null, chain, null, null);
 
-            var pdfSignature = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1) { Date = new PdfDate(signatureAppearance.SignDate), Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN") };
+            var pdfSignature = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1) { Date = new PdfDate(signatureAppearance.SignDate), Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN") };
             signatureAppearance.CryptoDictionary = pdfSignature;
 
             // Reserves 32002 bytes in the file for the signature field, enough for up to 16000
             // signature bytes written as hex plus the delimiters.
-            signatureAppearance.PreClose(new Hashtable { { PdfName.CONTENTS, 32002 } });
+            signatureAppearance.PreClose(new NullValueDictionary<PdfName, int> { { PdfName.Contents, 32002 } });
 
 
             var sha1 = new SHA1CryptoServiceProvider();
@@ -56,7 +57,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker.Podpisy
             var out2 = new byte[16000];
             var dic = new PdfDictionary();
             Array.Copy(pkcs7, 0, out2, 0, pkcs7.Length);
-            dic.Put(PdfName.CONTENTS, new PdfString(out2).SetHexWriting(true));
+            dic.Put(PdfName.Contents, new PdfString(out2).SetHexWriting(true));
             signatureAppearance.Close(dic);
             return output.ToArray();
         }

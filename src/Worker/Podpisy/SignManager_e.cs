@@ -47,9 +47,12 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker.Podpisy
 
             var signedCms = new SignedCms(cmsContent);
 
+            // The signer digest is SHA-1, as adbe.pkcs7.sha1 in PdfSigner_e needs; .NET no longer takes
+            // it by default.
             var cmsSigner = new CmsSigner(SignParams_e.Certificate)
             {
-                SignedAttributes = { new Pkcs9SigningTime() }
+                SignedAttributes = { new Pkcs9SigningTime() },
+                DigestAlgorithm = new Oid("1.3.14.3.2.26")
             };
 
             // false makes a detached signature, so the CMS carries only the signature over the

@@ -1,0 +1,1 @@
+Informacja IFT-1R (16)

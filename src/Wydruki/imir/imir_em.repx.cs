@@ -1,0 +1,1 @@
+Informacja IMIR (RMUA)

@@ -1,0 +1,1 @@
+Informacja PIT-11 (26)
