@@ -113,8 +113,8 @@ namespace Tests
             var sesja = Zaloguj();
             var robocze = Dodatek.GetCustomAttributes<WorkerAttribute>().ToDictionary(a => a.DataType, a => a.WorkerType);
             Assert.Equal(new[] { typeof(IFT1R), typeof(PIT11), typeof(RMUA) }, robocze.Keys.OrderBy(t => t.Name));
-            PridarexGenPrintPIT.SetValue(sesja, PridarexGenPrintPIT.nazwaSzablonIFT_Use, true, AttributeType._boolean);
             var foldery = new[] { "KadryIPlace/DeklaracjePIT/PIT11", "KadryIPlace/DeklaracjeZUS/IMIR", "KadryIPlace/DeklaracjePIT/IFT1R" };
+            var dane = new[] { typeof(PIT11), typeof(RMUA), typeof(IFT1R) };
 
             bool Widoczna(Type dane, string folder)
             {
@@ -122,10 +122,17 @@ namespace Tests
                 if (folder != null) cx.Set(new UILocation { FolderNormalizedPath = folder });
                 return (bool)robocze[dane].GetMethod("IsVisibleTest").Invoke(null, new object[] { cx });
             }
-            Assert.Equal(new[] { true, false, false }, foldery.Select(f => Widoczna(typeof(PIT11), f)));
-            Assert.Equal(new[] { false, false, true }, foldery.Select(f => Widoczna(typeof(IFT1R), f)));
             Assert.False(Widoczna(typeof(RMUA), foldery[1]));
-            Assert.False(Widoczna(typeof(PIT11), null));
+            Assert.False(Widoczna(typeof(IFT1R), foldery[2]));
+            PridarexGenPrintPIT.SetValue(sesja, PridarexGenPrintPIT.nazwaSzablonIMIR_Use, true, AttributeType._boolean);
+            PridarexGenPrintPIT.SetValue(sesja, PridarexGenPrintPIT.nazwaSzablonIFT_Use, true, AttributeType._boolean);
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.Equal(Enumerable.Range(0, 3).Select(j => i == j), foldery.Select(f => Widoczna(dane[i], f)));
+                Assert.False(Widoczna(dane[i], null));
+            }
+            PridarexGenPrintPIT.SetValue(sesja, PridarexGenPrintPIT.nazwaSzablonPIT_Use, false, AttributeType._boolean);
+            Assert.False(Widoczna(typeof(PIT11), foldery[0]));
 
             var pit = Dodaj(sesja, new PIT11_26 { StatusEDeklaracji = StatusEDeklaracji.Zatwierdzona }, "Nowak Anna");
             var folderWydrukow = NowyFolder();

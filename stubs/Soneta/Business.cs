@@ -79,7 +79,7 @@ namespace Soneta.Business
     /// </summary>
     public class Session : IServiceProvider, IDisposable
     {
-        public Session(Login login)
+        internal Session(Login login)
         {
             Login = login;
         }
