@@ -179,7 +179,7 @@ namespace Tests
 
         static bool PodpisPoprawny(byte[] pdf, string haslo = null)
         {
-            var reader = haslo == null ? new PdfReader(pdf) : new PdfReader(pdf, System.Text.Encoding.ASCII.GetBytes(haslo));
+            var reader = Otworz(pdf, haslo);
             var nazwa = reader.AcroFields.GetSignatureNames().Single();
             return reader.AcroFields.VerifySignature(nazwa).Verify();
         }
@@ -224,7 +224,7 @@ namespace Tests
 
             Assert.True(PodpisPoprawny(File.ReadAllBytes(Path.Combine(folder, "PIT_Jawny_Jan_" + jawny.Guid + ".pdf"))));
             var pdf = File.ReadAllBytes(Path.Combine(folder, "PIT_Chroniona_Anna_" + chroniony.Guid + ".pdf"));
-            Assert.Throws<BadPasswordException>(() => new PdfReader(pdf));
+            Assert.Throws<BadPasswordException>(() => Otworz(pdf));
             Assert.True(PodpisPoprawny(pdf, "Tajne123"));
         }
 
@@ -261,8 +261,8 @@ namespace Tests
             var zaszyfrowany = Path.GetTempFileName();
             ESMergePDF.EncryptPDFs(File.ReadAllBytes(wynik), zaszyfrowany, "Tajne123");
             var bajty = File.ReadAllBytes(zaszyfrowany);
-            Assert.Throws<BadPasswordException>(() => new PdfReader(bajty));
-            Assert.Equal(3, new PdfReader(bajty, System.Text.Encoding.ASCII.GetBytes("Tajne123")).NumberOfPages);
+            Assert.Throws<BadPasswordException>(() => Otworz(bajty));
+            Assert.Equal(3, Otworz(bajty, "Tajne123").NumberOfPages);
         }
     }
 }

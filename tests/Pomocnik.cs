@@ -70,12 +70,17 @@ namespace Tests
 
         public static string NowyFolder() => Directory.CreateTempSubdirectory("wydruki").FullName;
 
+        public static PdfReader Otworz(byte[] pdf, string haslo = null)
+        {
+            return haslo == null ? new PdfReader(pdf) : new PdfReader(pdf, Encoding.ASCII.GetBytes(haslo));
+        }
+
         /// <summary>
         /// The text drawn on the PDF's pages (Cp1250, as the report is printed), brackets unescaped.
         /// </summary>
         public static string Tekst(byte[] pdf, string haslo = null)
         {
-            var reader = haslo == null ? new PdfReader(pdf) : new PdfReader(pdf, Encoding.ASCII.GetBytes(haslo));
+            var reader = Otworz(pdf, haslo);
             var tekst = new StringBuilder();
             for (int i = 1; i <= reader.NumberOfPages; i++)
                 tekst.Append(Encoding.GetEncoding(1250).GetString(reader.GetPageContent(i)));
