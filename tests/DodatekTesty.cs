@@ -180,8 +180,9 @@ namespace Tests
         static bool PodpisPoprawny(byte[] pdf, string haslo = null)
         {
             var reader = Otworz(pdf, haslo);
-            var nazwa = reader.AcroFields.GetSignatureNames().Single();
-            return reader.AcroFields.VerifySignature(nazwa).Verify();
+            var podpis = reader.AcroFields.VerifySignature(reader.AcroFields.GetSignatureNames().Single());
+            Assert.Equal("SHA256", podpis.GetHashAlgorithm());
+            return podpis.Verify();
         }
 
         [Fact]
@@ -192,12 +193,14 @@ namespace Tests
             var jawny = Dodaj(sesja, new PIT11_27 { StatusEDeklaracji = StatusEDeklaracji.Zatwierdzona }, "Jawny Jan");
             var chroniony = Dodaj(sesja, new PIT11_29 { StatusEDeklaracji = StatusEDeklaracji.Zatwierdzona }, "Chroniona Anna");
             chroniony.Features["HasloPDF"] = "Tajne123";
+            var polski = Dodaj(sesja, new PIT11_29 { StatusEDeklaracji = StatusEDeklaracji.Zatwierdzona }, "Żółw Ewa");
+            polski.Features["HasloPDF"] = "Hasło-żółw";
             var folder = NowyFolder();
 
             void Drukuj() => BezLicencji(() =>
             {
                 var cx = Context.Empty.Clone(sesja);
-                cx.Set(new PIT11[] { jawny, chroniony });
+                cx.Set(new PIT11[] { jawny, chroniony, polski });
                 var zapytanie = (QueryContextInformation)new PrzyciskBelkaPIT().Test(cx);
                 var prms = (PridarexGenPrintWorkerPrms)zapytanie.CreateParameters();
                 prms.SciezkaDoFolderu = folder;
@@ -215,10 +218,10 @@ namespace Tests
             {
                 Drukuj();
                 var dane = new byte[] { 1, 2, 3, 4 };
-                var cms = new SignedCms();
+                var cms = new SignedCms(new ContentInfo(dane), true);
                 cms.Decode(new SignManager_e(new CertificateManager(new ChoosCertificateParams())).SignFile(dane, null, certyfikat.Thumbprint));
                 cms.CheckSignature(true);
-                Assert.Equal(dane, cms.ContentInfo.Content);
+                Assert.Equal("2.16.840.1.101.3.4.2.1", cms.SignerInfos[0].DigestAlgorithm.Value);
                 Assert.Equal(certyfikat.Thumbprint, cms.SignerInfos[0].Certificate.Thumbprint);
             });
 
@@ -226,6 +229,7 @@ namespace Tests
             var pdf = File.ReadAllBytes(Path.Combine(folder, "PIT_Chroniona_Anna_" + chroniony.Guid + ".pdf"));
             Assert.Throws<BadPasswordException>(() => Otworz(pdf));
             Assert.True(PodpisPoprawny(pdf, "Tajne123"));
+            Assert.True(PodpisPoprawny(File.ReadAllBytes(Path.Combine(folder, "PIT_Żółw_Ewa_" + polski.Guid + ".pdf")), "Hasło-żółw"));
         }
 
         static string NowyPdf(params string[] strony)

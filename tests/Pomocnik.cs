@@ -72,7 +72,7 @@ namespace Tests
 
         public static PdfReader Otworz(byte[] pdf, string haslo = null)
         {
-            return haslo == null ? new PdfReader(pdf) : new PdfReader(pdf, Encoding.ASCII.GetBytes(haslo));
+            return haslo == null ? new PdfReader(pdf) : new PdfReader(pdf, iTextSharp.text.DocWriter.GetIsoBytes(haslo));
         }
 
         /// <summary>

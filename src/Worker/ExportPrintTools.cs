@@ -165,22 +165,19 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 Trace.WriteLine("[ " + ((int)pp).ToString() + "% ] [ " + pLog.ToString() + " z " + maxProgress.ToString() + " ] : " + itemDek.Podmiot.NazwaFormatowana, "Progress");
                 try
                 {
-                    // Always passes the PIT kind to GenerujWydruk, whatever prmsPridarex holds, so
-                    // the template is chosen by the PIT branch.
-                    byte[] wynik = ExportPrintTools.GenerujWydruk(cx, ustawienia, itemDek, RodzajePrmsDeklaracje.PIT, prms, nameWriteFile);
+                    byte[] wynik = ExportPrintTools.GenerujWydruk(cx, ustawienia, itemDek, prmsPridarex, prms, nameWriteFile);
 
                     byte[] wynik2 = null;
                     string hasloPdf = null;
-                    // hasloPdf is only read here; encryption itself is set on the report in
-                    // GetReportResult.
+                    // Encryption itself is set on the report in GetReportResult; signing needs the
+                    // same password to open the PDF.
                     if (prms.HasloPlikPdf && !string.IsNullOrEmpty(ustawienia.SzablonPDF_HasloFeature))
                     {
                         hasloPdf = itemDek.Features.GetString(ustawienia.SzablonPDF_HasloFeature);
                     }
                     if(podpis != null)
                     {
-                        // Signing uses no password, so it relies on the PDF opening without one.
-                        podpis.PodpiszPKCS7(wynik, null);
+                        podpis.PodpiszPKCS7(wynik, hasloPdf);
                         wynik2 = (byte[])podpis.baseDokumentPodpisany;
                     }
                     else

@@ -63,9 +63,9 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
 
             if (!string.IsNullOrEmpty(pass))
             {
-                // ASCII turns non-ASCII password characters into '?', so such passwords would not
-                // match.
-                passByte = System.Text.Encoding.ASCII.GetBytes(pass);
+                // The same conversion iTextSharp uses when it encrypts with a password, so
+                // passwords with Polish characters match too.
+                passByte = DocWriter.GetIsoBytes(pass);
             }
 
             // The thumbprint is always passed, so the manager finds the stored certificate rather

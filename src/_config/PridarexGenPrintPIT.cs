@@ -91,6 +91,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek._config
         public static string defaultSzablonPDF_HasloFeature = "";
 
         public InfoCompilation info { get; set; }
+        private bool bladZapisu = false;
         public PridarexGenPrintPIT(Context cx) : base(cx)
         {
             // Throws if the licence is invalid, which prevents both settings access and template
@@ -111,9 +112,10 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek._config
             WczytajWydrukiDLLIMIR();
             WczytajWydrukiDLLIFT();
 
-            // The version is recorded even when individual writes failed, because
-            // ZapiszWydrukDoBazy reports failure only by its return value, which is ignored here.
-            WersjaSzablonow = defaultWersjaSzablonow;
+            // The version is recorded only when every write succeeded, so a failed one is retried
+            // at the next login.
+            if (!bladZapisu)
+                WersjaSzablonow = defaultWersjaSzablonow;
         }
         public void WczytajWydrukiDLLPIT()
         {
@@ -168,6 +170,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek._config
             }
             catch (Exception)
             {
+                bladZapisu = true;
                 return false;
             }
 

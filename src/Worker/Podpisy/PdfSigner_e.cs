@@ -13,8 +13,8 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker.Podpisy
     public class PdfSigner_e
     {
         /// <summary>
-        /// Makes a detached PKCS#7 signature: the document bytes are hashed here and signFile signs
-        /// only that hash.
+        /// Makes a detached PKCS#7 signature: the document's byte range is read here and signFile
+        /// signs it with a SHA-256 digest.
         /// </summary>
         public static byte[] SignPdfFile(SignParams_e signParams, Func<SignParams_e, byte[]> signFile, bool withSign)
         {
@@ -34,7 +34,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker.Podpisy
             if (withSign) signatureAppearance.SetVisibleSignature(new iTextSharp.text.Rectangle(10, 10, 110, 60), 1, null);
             signatureAppearance.SetCrypto(null, chain, null, null);
 
-            var pdfSignature = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1) { Date = new PdfDate(signatureAppearance.SignDate), Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN") };
+            var pdfSignature = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Detached) { Date = new PdfDate(signatureAppearance.SignDate), Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN") };
             signatureAppearance.CryptoDictionary = pdfSignature;
 
             // Reserves 32002 bytes in the file for the signature field, enough for up to 16000
@@ -42,14 +42,13 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker.Podpisy
             signatureAppearance.PreClose(new NullValueDictionary<PdfName, int> { { PdfName.Contents, 32002 } });
 
 
-            var sha1 = new SHA1CryptoServiceProvider();
+            var range = new MemoryStream();
             var buffer = new byte[8192];
             int read;
             var data = signatureAppearance.RangeStream;
 
-            while ((read = data.Read(buffer, 0, 8192)) > 0) sha1.TransformBlock(buffer, 0, read, buffer, 0);
-            sha1.TransformFinalBlock(buffer, 0, 0);
-            var sp = new SignParams_e(signCertificate, sha1.Hash, null);
+            while ((read = data.Read(buffer, 0, 8192)) > 0) range.Write(buffer, 0, read);
+            var sp = new SignParams_e(signCertificate, range.ToArray(), null);
             var pkcs7 = signFile.Invoke(sp);
 
             // 16000 bytes is half the reserved space, as hex takes two characters per byte; a

@@ -45,18 +45,17 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker.Podpisy
         {
             var cmsContent = new ContentInfo(SignParams_e.Data);
 
-            var signedCms = new SignedCms(cmsContent);
+            // true makes a detached signature, so the CMS carries only the signature over the
+            // given bytes, not the bytes themselves, as adbe.pkcs7.detached in PdfSigner_e needs.
+            var signedCms = new SignedCms(cmsContent, true);
 
-            // The signer digest is SHA-1, as adbe.pkcs7.sha1 in PdfSigner_e needs; .NET no longer takes
-            // it by default.
+            // The signer digest is SHA-256.
             var cmsSigner = new CmsSigner(SignParams_e.Certificate)
             {
                 SignedAttributes = { new Pkcs9SigningTime() },
-                DigestAlgorithm = new Oid("1.3.14.3.2.26")
+                DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1")
             };
 
-            // false makes a detached signature, so the CMS carries only the signature over the
-            // given bytes, not the bytes themselves.
             signedCms.ComputeSignature(cmsSigner, false);
             return signedCms.Encode();
         }
@@ -96,7 +95,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker.Podpisy
 
     /// <summary>
     /// Carries the certificate, the data and the password together; for PDF signing the data is the
-    /// document, for the inner CMS it is the hash.
+    /// document, for the inner CMS it is the document's byte range.
     /// </summary>
     public class SignParams_e
     {
