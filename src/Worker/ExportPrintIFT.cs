@@ -21,14 +21,14 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
             UstawieniaEnova ustawienia = new UstawieniaEnova(cx.Session);
 
             IFT1R[] tablicaIFT = null;
-            bool testowy = false;
+            bool bladOdczytu = false;
 
             try
             {
                 // A failed read of the context array throws and is reported as nothing to print.
                 tablicaIFT = ((IFT1R[])cx[typeof(IFT1R[])]).Where(p => p.Zatwierdzona).ToArray();
             }
-            catch { testowy = true; }
+            catch { bladOdczytu = true; }
 
             // In test mode every IFT-1R in the context is taken, approved or not.
             if (PrzyciskBelkaIFT.testFunction)
@@ -36,23 +36,23 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 tablicaIFT = ((IFT1R[])cx[typeof(IFT1R[])]);
             }
 
-            // testowy is checked first so a null array is never counted.
-            if (testowy == true || tablicaIFT.Count() == 0)
+            // bladOdczytu is checked first so a null array is never counted.
+            if (bladOdczytu || tablicaIFT.Count() == 0)
             {
-                return new MessageBoxInformation($"ExportPrint IFT", "Brak IFT do wydruku");
+                return new MessageBoxInformation("ExportPrint IFT", "Brak IFT do wydruku");
             }
             else
             {
-                return ExportujDoWeb(cx, ustawienia, tablicaIFT, logExp, podpis, prms);
+                return ExportujDoFolderu(cx, ustawienia, tablicaIFT, logExp, podpis, prms);
             }
         }
 
         /// <summary>
         /// Same flow as the PIT export: check folder, one PDF per form, optional mailing.
         /// </summary>
-        private static object ExportujDoWeb(Context cx, UstawieniaEnova ustawienia, IFT1R[] tablicaIFT, Log logExp, PodpisPDF podpis, PridarexGenPrintWorkerPrms prms)
+        private static object ExportujDoFolderu(Context cx, UstawieniaEnova ustawienia, IFT1R[] tablicaIFT, Log logExp, PodpisPDF podpis, PridarexGenPrintWorkerPrms prms)
         {
-            var now = System.DateTime.Now;
+            var now = DateTime.Now;
             logExp.WriteLine("Rozpoczęcie wydruku IFT: " + Tools.KonwersjaDataTimeString(now));
 
             var total = tablicaIFT.Count();
@@ -64,9 +64,9 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 // An empty path or a folder that cannot be created ends the run before any file is
                 // written.
                 if (string.IsNullOrEmpty(folder)) throw new Exception("Nie wskazano ścieżki do folderu zapisu wydruków...");
-                bool isExists = System.IO.Directory.Exists(folder);
+                bool isExists = Directory.Exists(folder);
                 if (!isExists)
-                    System.IO.Directory.CreateDirectory(folder);
+                    Directory.CreateDirectory(folder);
             }
             catch (Exception ex)
             {
@@ -82,18 +82,18 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
             {
                 // The Guid keeps names unique for people with the same formatted name; reruns
                 // overwrite.
-                string nazwaPlik = "IFT_" + Tools.FormatujNazwePlik(item.Podmiot.NazwaFormatowana) + "_" + ((IFT1R)item).Guid.ToString() + ".pdf";
+                string nazwaPlik = "IFT_" + Tools.FormatujNazwePlik(item.Podmiot.NazwaFormatowana) + "_" + item.Guid.ToString() + ".pdf";
                 string fileOut = Path.Combine(folder, nazwaPlik);
 
                 i++;
                 // Example: item 5 of 6 gives 83.3, shown as 83%.
-                double zzz = (double)i / (double)total * 100.0d;
-                Trace.WriteLine("[ " + ((int)zzz).ToString() + "% ] [ " + i.ToString() + " z " + total.ToString() + " ] : " + item.Podmiot.NazwaFormatowana, "Progress");
+                double procent = (double)i / total * 100.0d;
+                Trace.WriteLine("[ " + ((int)procent).ToString() + "% ] [ " + i.ToString() + " z " + total.ToString() + " ] : " + item.Podmiot.NazwaFormatowana, "Progress");
 
                 try
                 {
                     byte[] buffer = ExportPrintTools.GenerujWydruk(cx, ustawienia, item, RodzajePrmsDeklaracje.IFT, prms, nazwaPlik);
-                    byte[] b_inny = null;
+                    byte[] doZapisu = null;
                     string hasloPDF = null;
 
                     // Password comes from the configured feature only when the option is on and
@@ -107,14 +107,14 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                     {
                         // The signed bytes are read from the signer object after the call.
                         podpis.PodpiszPKCS7(buffer, hasloPDF);
-                        b_inny = (byte[])podpis.baseDokumentPodpisany;
+                        doZapisu = (byte[])podpis.baseDokumentPodpisany;
                     }
                     else
                     {
-                        b_inny = buffer;
+                        doZapisu = buffer;
                     }
 
-                    bool flag = Tools.ByteArrayToFile(fileOut, b_inny);
+                    Tools.ByteArrayToFile(fileOut, doZapisu);
                     logExp.WriteLine("Wygnerowano plik: " + nazwaPlik);
                 }
                 catch (Exception ex)
@@ -139,7 +139,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 }
             }
             
-            return new MessageBoxInformation($"Export IFT", "Dane zostały zapisane - szczegóły w logu.");
+            return new MessageBoxInformation("Export IFT", "Dane zostały zapisane - szczegóły w logu.");
         }
     }
 }

@@ -22,14 +22,14 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
             UstawieniaEnova ustawienia = new UstawieniaEnova(cx.Session);
 
             RMUA[] tablicaIMIR = null;
-            bool testowy = false;
+            bool bladOdczytu = false;
 
             try
             {
                 // A failed read of the context array throws and is reported as nothing to print.
                 tablicaIMIR = ((RMUA[])cx[typeof(RMUA[])]).Where(p => p.Zatwierdzona).ToArray();
             }
-            catch { testowy = true; }
+            catch { bladOdczytu = true; }
 
             // In test mode every RMUA in the context is used, ignoring approval.
             if (PrzyciskBelkaIMIR.testFunction)
@@ -37,23 +37,23 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 tablicaIMIR = ((RMUA[])cx[typeof(RMUA[])]);
             }
 
-            // testowy is checked first so a null array is never counted.
-            if (testowy == true || tablicaIMIR.Count() == 0)
+            // bladOdczytu is checked first so a null array is never counted.
+            if (bladOdczytu || tablicaIMIR.Count() == 0)
             {
-                return new MessageBoxInformation($"ExportPrint IMIR", "Brak IMIR do wydruku");
+                return new MessageBoxInformation("ExportPrint IMIR", "Brak IMIR do wydruku");
             }
             else
             {
-                return ExportujDoWeb(cx, ustawienia, tablicaIMIR, logExp, podpis, prms);
+                return ExportujDoFolderu(cx, ustawienia, tablicaIMIR, logExp, podpis, prms);
             }
         }
 
         /// <summary>
         /// Same flow as the PIT export: check folder, one PDF per report, optional mailing.
         /// </summary>
-        private static object ExportujDoWeb(Context cx, UstawieniaEnova ustawienia, RMUA[] tablicaIMIR, Log logExp, PodpisPDF podpis, PridarexGenPrintWorkerPrms prms)
+        private static object ExportujDoFolderu(Context cx, UstawieniaEnova ustawienia, RMUA[] tablicaIMIR, Log logExp, PodpisPDF podpis, PridarexGenPrintWorkerPrms prms)
         {
-            var now = System.DateTime.Now;
+            var now = DateTime.Now;
             logExp.WriteLine("Rozpoczęcie wydruku IMIR: " + Tools.KonwersjaDataTimeString(now));
 
             var total = tablicaIMIR.Count();
@@ -65,9 +65,9 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 // An empty path or a folder that cannot be created ends the run before any file is
                 // written.
                 if (string.IsNullOrEmpty(folder)) throw new Exception("Nie wskazano ścieżki do folderu zapisu wydruków...");
-                bool isExists = System.IO.Directory.Exists(folder);
+                bool isExists = Directory.Exists(folder);
                 if (!isExists)
-                    System.IO.Directory.CreateDirectory(folder);
+                    Directory.CreateDirectory(folder);
             }
             catch (Exception ex)
             {
@@ -83,18 +83,18 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
             {
                 // The Guid keeps names unique for people with the same formatted name; reruns
                 // overwrite.
-                string nazwaPlik = "IMIR_" + Tools.FormatujNazwePlik(item.Podmiot.NazwaFormatowana) + "_" + ((RMUA)item).Guid.ToString() + ".pdf";
+                string nazwaPlik = "IMIR_" + Tools.FormatujNazwePlik(item.Podmiot.NazwaFormatowana) + "_" + item.Guid.ToString() + ".pdf";
                 string fileOut = Path.Combine(folder, nazwaPlik);
 
                 i++;
                 // Example: item 1 of 3 gives 33.3, shown as 33%.
-                double zzz = (double)i / (double)total * 100.0d;
-                Trace.WriteLine("[ " + ((int)zzz).ToString() + "% ] [ " + i.ToString() + " z " + total.ToString() + " ] : " + item.Podmiot.NazwaFormatowana, "Progress");
+                double procent = (double)i / total * 100.0d;
+                Trace.WriteLine("[ " + ((int)procent).ToString() + "% ] [ " + i.ToString() + " z " + total.ToString() + " ] : " + item.Podmiot.NazwaFormatowana, "Progress");
 
                 try
                 {
                     byte[] buffer = ExportPrintTools.GenerujWydruk(cx, ustawienia, item, RodzajePrmsDeklaracje.IMIR, prms, nazwaPlik);
-                    byte[] b_inny = null;
+                    byte[] doZapisu = null;
                     string hasloPDF = null;
 
                     // Password comes from the configured feature only when the option is on and
@@ -108,14 +108,14 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                     {
                         // The signed bytes are read from the signer object after the call.
                         podpis.PodpiszPKCS7(buffer, hasloPDF);
-                        b_inny = (byte[])podpis.baseDokumentPodpisany;
+                        doZapisu = (byte[])podpis.baseDokumentPodpisany;
                     }
                     else
                     {
-                        b_inny = buffer;
+                        doZapisu = buffer;
                     }
 
-                    bool flag = Tools.ByteArrayToFile(fileOut, b_inny);
+                    Tools.ByteArrayToFile(fileOut, doZapisu);
                     logExp.WriteLine("Wygnerowano plik: " + nazwaPlik);
                 }
                 catch (Exception ex)
@@ -140,7 +140,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 }
             }
             
-            return new MessageBoxInformation($"Export IMIR", "Dane zostały zapisane - szczegóły w logu.");
+            return new MessageBoxInformation("Export IMIR", "Dane zostały zapisane - szczegóły w logu.");
         }
     }
 }

@@ -22,7 +22,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
             UstawieniaEnova ustawienia = new UstawieniaEnova(cx.Session);
 
             PIT11[] tablicaPIT = null;
-            bool testowy = false;
+            bool bladOdczytu = false;
 
             try
             {
@@ -30,7 +30,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 // "nothing to print" answer below.
                 tablicaPIT = ((PIT11[])cx[typeof(PIT11[])]).Where(p => p.StatusEDeklaracji == StatusEDeklaracji.Zatwierdzona).ToArray();
             }
-            catch { testowy = true; }
+            catch { bladOdczytu = true; }
 
             // In test mode every PIT in the context is taken, approved or not, overriding the
             // filter above.
@@ -39,14 +39,14 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 tablicaPIT = ((PIT11[])cx[typeof(PIT11[])]);                
             }
 
-            // testowy is checked first so a null array from a failed read is never counted.
-            if (testowy == true || tablicaPIT.Count() == 0)
+            // bladOdczytu is checked first so a null array from a failed read is never counted.
+            if (bladOdczytu || tablicaPIT.Count() == 0)
             {
-                return new MessageBoxInformation($"ExportPrint PIT", "Brak PITów do wydruku");
+                return new MessageBoxInformation("ExportPrint PIT", "Brak PITów do wydruku");
             }
             else
             {
-                return ExportujDoWeb(cx, ustawienia, tablicaPIT, logExp, podpis, prms);
+                return ExportujDoFolderu(cx, ustawienia, tablicaPIT, logExp, podpis, prms);
             }
         }
 
@@ -54,10 +54,10 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
         /// Checks the folder, writes one PDF per declaration, then optionally e-mails the whole
         /// set.
         /// </summary>
-        private static object ExportujDoWeb(Context cx, UstawieniaEnova ustawienia, PIT11[] tablicaPIT, Log logExp, PodpisPDF podpis, PridarexGenPrintWorkerPrms prms)
+        private static object ExportujDoFolderu(Context cx, UstawieniaEnova ustawienia, PIT11[] tablicaPIT, Log logExp, PodpisPDF podpis, PridarexGenPrintWorkerPrms prms)
         {
             string folder = prms.SciezkaDoFolderu;
-            var now = System.DateTime.Now;
+            var now = DateTime.Now;
             logExp.WriteLine("Rozpoczęcie wydruku PIT: " + Tools.KonwersjaDataTimeString(now));
             var total = tablicaPIT.Count();
 
@@ -67,9 +67,9 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 // An empty folder path or a folder that cannot be created stops the whole run
                 // before any file is written.
                 if (string.IsNullOrEmpty(folder)) throw new Exception("Nie wskazano ścieżki do folderu zapisu wydruków...");
-                bool isExists = System.IO.Directory.Exists(folder);
+                bool isExists = Directory.Exists(folder);
                 if (!isExists)
-                    System.IO.Directory.CreateDirectory(folder);
+                    Directory.CreateDirectory(folder);
             }
             catch (Exception ex)
             {
@@ -85,18 +85,18 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
             {
                 // The Guid keeps names unique when two people format to the same name; a rerun
                 // overwrites the same file.
-                string nazwaPlik = "PIT_" + Tools.FormatujNazwePlik(item.Podmiot.NazwaFormatowana) + "_" + ((PIT11)item).Guid.ToString() + ".pdf";
+                string nazwaPlik = "PIT_" + Tools.FormatujNazwePlik(item.Podmiot.NazwaFormatowana) + "_" + item.Guid.ToString() + ".pdf";
                 string fileOut = Path.Combine(folder, nazwaPlik);
 
                 i++;
                 // Example: the 3rd of 8 items gives 37.5, shown as 37%.
-                double zzz = (double)i / (double)total * 100.0d;
-                Trace.WriteLine("[ " + ((int)zzz).ToString() + "% ] [ " + i.ToString() + " z " + total.ToString() + " ] : " + item.Podmiot.NazwaFormatowana, "Progress");
+                double procent = (double)i / total * 100.0d;
+                Trace.WriteLine("[ " + ((int)procent).ToString() + "% ] [ " + i.ToString() + " z " + total.ToString() + " ] : " + item.Podmiot.NazwaFormatowana, "Progress");
 
                 try
                 {
                     byte[] buffer = ExportPrintTools.GenerujWydruk(cx, ustawienia, item, RodzajePrmsDeklaracje.PIT, prms, nazwaPlik);
-                    byte[] b_inny = null;
+                    byte[] doZapisu = null;
                     string hasloPDF = null;
 
                     // A password is looked up only when both the option is on and the feature name
@@ -111,14 +111,14 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                         // The signed result is read back from the signer object, so the same
                         // signer must not be shared between parallel exports.
                         podpis.PodpiszPKCS7(buffer, hasloPDF);
-                        b_inny = (byte[])podpis.baseDokumentPodpisany;
+                        doZapisu = (byte[])podpis.baseDokumentPodpisany;
                     }
                     else
                     {
-                        b_inny = buffer;
+                        doZapisu = buffer;
                     }
 
-                    bool flag = Tools.ByteArrayToFile(fileOut, b_inny);                    
+                    Tools.ByteArrayToFile(fileOut, doZapisu);                    
                     logExp.WriteLine("Wygnerowano plik: " + nazwaPlik);
                 }
                 catch (Exception ex)
@@ -145,7 +145,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 }
             }       
 
-            return new MessageBoxInformation($"Export PIT", "Dane zostały zapisane - szczegóły w logu.");
+            return new MessageBoxInformation("Export PIT", "Dane zostały zapisane - szczegóły w logu.");
         }
     }
 }
