@@ -65,14 +65,14 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
             LicenceAddons.CheckLicence(prms.Context);
 
             PodpisPDF podpis = null;
-            bool init_Podpis_Not = false;
+            bool bezPodpisu = false;
             // In test mode signing is always skipped, even when PodpiszPlikPdf is set, so no
             // certificate prompt appears.
             if (testFunction || !prms.PodpiszPlikPdf)
             {
-                init_Podpis_Not = true;
+                bezPodpisu = true;
             }
-            if (!init_Podpis_Not)
+            if (!bezPodpisu)
             {
                 // The constructor asks the user to choose a certificate; cancelling leaves
                 // JestCertyfikat false and the whole print stops before any file is made.
@@ -161,13 +161,13 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
 
                 pLog++;
                 // Example: the 3rd of 8 declarations gives 37.5, shown as 37%.
-                double pp = (((double)pLog) / maxProgress) * 100;
-                Trace.WriteLine("[ " + ((int)pp).ToString() + "% ] [ " + pLog.ToString() + " z " + maxProgress.ToString() + " ] : " + itemDek.Podmiot.NazwaFormatowana, "Progress");
+                double procent = (((double)pLog) / maxProgress) * 100;
+                Trace.WriteLine("[ " + ((int)procent).ToString() + "% ] [ " + pLog.ToString() + " z " + maxProgress.ToString() + " ] : " + itemDek.Podmiot.NazwaFormatowana, "Progress");
                 try
                 {
                     byte[] wynik = ExportPrintTools.GenerujWydruk(cx, ustawienia, itemDek, prmsPridarex, prms, nameWriteFile);
 
-                    byte[] wynik2 = null;
+                    byte[] doZapisu = null;
                     string hasloPdf = null;
                     // Encryption itself is set on the report in GetReportResult; signing needs the
                     // same password to open the PDF.
@@ -178,13 +178,13 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                     if(podpis != null)
                     {
                         podpis.PodpiszPKCS7(wynik, hasloPdf);
-                        wynik2 = (byte[])podpis.baseDokumentPodpisany;
+                        doZapisu = (byte[])podpis.baseDokumentPodpisany;
                     }
                     else
                     {
-                        wynik2 = wynik;
+                        doZapisu = wynik;
                     }
-                    bool o = Tools.ByteArrayToFile(pathFile, wynik2);
+                    Tools.ByteArrayToFile(pathFile, doZapisu);
                     logExp.WriteLine("Wygnerowano plik: " + nameWriteFile);
 
                 }
@@ -199,12 +199,12 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
             return new MessageBoxInformation("Export " + namePlik, "Dane zostały zapisane - szczegóły w logu.");
         }
 
-        public static byte[] GenerujWydruk(Context sonetaContext2, UstawieniaEnova ustawienia, object deklaracja, RodzajePrmsDeklaracje prmsPridarex, PridarexGenPrintWorkerPrms prms, string nameFile)
+        public static byte[] GenerujWydruk(Context sonetaContext, UstawieniaEnova ustawienia, object deklaracja, RodzajePrmsDeklaracje prmsPridarex, PridarexGenPrintWorkerPrms prms, string nameFile)
         {
             byte[] result = null;
             // A cloned empty context holds only the declaration set by GetReportResult, so nothing
             // from the caller's context leaks into the report data.
-            Context newContext = Context.Empty.Clone(sonetaContext2.Session); //tworzymy nowy kontekst na wszelki wypadek
+            Context newContext = Context.Empty.Clone(sonetaContext.Session); //tworzymy nowy kontekst na wszelki wypadek
 
             ReportResult outMessage = GetReportResult(newContext, ustawienia, prmsPridarex, deklaracja, prms);
             IReportService service = null;
@@ -240,12 +240,12 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                                 // copy.
                                 foreach (Attachment item in dek.Attachments.OfType<Attachment>().Where(a => a.Name.Contains(nameFile)))
                                 {
-                                    ((Row)item).Delete();
+                                    item.Delete();
                                 }
                             }
                             Attachment addAttachment = new Attachment(dek, AttachmentType.File);
                             var att = BusinessModule.GetInstance(newSession).Attachments;
-                            ((Table)att).AddRow(addAttachment);
+                            att.AddRow(addAttachment);
                             // The prefix marks attachments meant to be mailed; the file name after
                             // it also drives the deletion above on later runs.
                             addAttachment.Name = "erp_pdf_doWyslania_" + nameFile;
@@ -301,7 +301,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 {
                     reportResult = new ReportResult()
                     {
-                        TemplateFileName = ("XtraReports/Wzorce użytkownika/" + ustawienia.PIT.SzablonWydrukuPIT_29),
+                        TemplateFileName = PridarexGenPrintPIT.SciezkaSzablonowRepx + ustawienia.PIT.SzablonWydrukuPIT_29,
                         DataType = dek.GetType(),
                         Context = sonetaContext,
                         TemplateFileSource = AspxSource.File,
@@ -312,7 +312,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 {
                     reportResult = new ReportResult()
                     {
-                        TemplateFileName = ("XtraReports/Wzorce użytkownika/" + ustawienia.PIT.SzablonWydrukuPIT_28),
+                        TemplateFileName = PridarexGenPrintPIT.SciezkaSzablonowRepx + ustawienia.PIT.SzablonWydrukuPIT_28,
                         DataType = dek.GetType(),
                         Context = sonetaContext,
                         TemplateFileSource = AspxSource.File,
@@ -323,7 +323,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 {
                     reportResult = new ReportResult()
                     {
-                        TemplateFileName = ("XtraReports/Wzorce użytkownika/" + ustawienia.PIT.SzablonWydrukuPIT_27),
+                        TemplateFileName = PridarexGenPrintPIT.SciezkaSzablonowRepx + ustawienia.PIT.SzablonWydrukuPIT_27,
                         DataType = dek.GetType(),
                         Context = sonetaContext,
                         TemplateFileSource = AspxSource.File,
@@ -334,7 +334,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 {
                     reportResult = new ReportResult()
                     {
-                        TemplateFileName = ("XtraReports/Wzorce użytkownika/" + ustawienia.PIT.SzablonWydrukuPIT_26),
+                        TemplateFileName = PridarexGenPrintPIT.SciezkaSzablonowRepx + ustawienia.PIT.SzablonWydrukuPIT_26,
                         DataType = dek.GetType(),
                         Context = sonetaContext,
                         TemplateFileSource = AspxSource.File,
@@ -345,7 +345,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 {
                     reportResult = new ReportResult()
                     {
-                        TemplateFileName = ("XtraReports/Wzorce użytkownika/" + ustawienia.PIT.SzablonWydrukuPIT_25),
+                        TemplateFileName = PridarexGenPrintPIT.SciezkaSzablonowRepx + ustawienia.PIT.SzablonWydrukuPIT_25,
                         DataType = dek.GetType(),
                         Context = sonetaContext,
                         TemplateFileSource = AspxSource.File,
@@ -372,7 +372,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 sonetaContext.Set(dek);
                 reportResult = new ReportResult()
                 {
-                    TemplateFileName = ("XtraReports/Wzorce użytkownika/" + ustawienia.IMIR.SzablonWydrukuIMIR),
+                    TemplateFileName = PridarexGenPrintPIT.SciezkaSzablonowRepx + ustawienia.IMIR.SzablonWydrukuIMIR,
                     DataType = dek.GetType(),
                     Context = sonetaContext,
                     TemplateFileSource = AspxSource.File,
@@ -393,7 +393,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 {
                     reportResult = new ReportResult()
                     {
-                        TemplateFileName = ("XtraReports/Wzorce użytkownika/" + ustawienia.IFT.SzablonWydrukuIFT_16),
+                        TemplateFileName = PridarexGenPrintPIT.SciezkaSzablonowRepx + ustawienia.IFT.SzablonWydrukuIFT_16,
                         DataType = dek.GetType(),
                         Context = sonetaContext,
                         TemplateFileSource = AspxSource.File,
@@ -404,7 +404,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                 {
                     reportResult = new ReportResult()
                     {
-                        TemplateFileName = ("XtraReports/Wzorce użytkownika/" + ustawienia.IFT.SzablonWydrukuIFT_15),
+                        TemplateFileName = PridarexGenPrintPIT.SciezkaSzablonowRepx + ustawienia.IFT.SzablonWydrukuIFT_15,
                         DataType = dek.GetType(),
                         Context = sonetaContext,
                         TemplateFileSource = AspxSource.File,
@@ -450,12 +450,12 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
                     // JSON that is read as OperationStatus.
                     object res = met.Invoke(null, new object[] { deklaracje, log, typ });
 
-                    string recivedJson = res.ToString();
-                    OperationStatus recivedStatus = Newtonsoft.Json.JsonConvert.DeserializeObject<OperationStatus>(recivedJson);
+                    string receivedJson = res.ToString();
+                    OperationStatus receivedStatus = Newtonsoft.Json.JsonConvert.DeserializeObject<OperationStatus>(receivedJson);
 
-                    if (!recivedStatus.Status)
+                    if (!receivedStatus.Status)
                     {
-                        log.WriteLine("Komunikat: " + recivedStatus.Msg);
+                        log.WriteLine("Komunikat: " + receivedStatus.Msg);
                     }
                 }
                 catch (Exception)
