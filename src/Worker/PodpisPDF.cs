@@ -58,7 +58,6 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
         {
             if (_certificateService == null) throw new ArgumentNullException("service");
 
-            var content = bytePDF;
             byte[] passByte = null;
 
             if (!string.IsNullOrEmpty(pass))
@@ -70,7 +69,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
 
             // The thumbprint is always passed, so the manager finds the stored certificate rather
             // than prompting again.
-            Podpisz(_signManager.SignPdfFile(content, passByte, _certThumbprint), FormatEPodpisu.PKCS7);
+            Podpisz(_signManager.SignPdfFile(bytePDF, passByte, _certThumbprint), FormatEPodpisu.PKCS7);
         }
         /// <summary>  
         /// Nowa funkcja do podpisywania z nowymi wytycznymi

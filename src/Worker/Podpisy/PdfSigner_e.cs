@@ -47,7 +47,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker.Podpisy
             int read;
             var data = signatureAppearance.RangeStream;
 
-            while ((read = data.Read(buffer, 0, 8192)) > 0) range.Write(buffer, 0, read);
+            while ((read = data.Read(buffer, 0, buffer.Length)) > 0) range.Write(buffer, 0, read);
             var sp = new SignParams_e(signCertificate, range.ToArray(), null);
             var pkcs7 = signFile.Invoke(sp);
 

@@ -41,16 +41,16 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker.Podpisy
             return func.Invoke(new SignParams_e(certificate, data, pass));
         }
 
-        static byte[] SignFileImpl(SignParams_e SignParams_e)
+        static byte[] SignFileImpl(SignParams_e signParams)
         {
-            var cmsContent = new ContentInfo(SignParams_e.Data);
+            var cmsContent = new ContentInfo(signParams.Data);
 
             // true makes a detached signature, so the CMS carries only the signature over the
             // given bytes, not the bytes themselves, as adbe.pkcs7.detached in PdfSigner_e needs.
             var signedCms = new SignedCms(cmsContent, true);
 
             // The signer digest is SHA-256.
-            var cmsSigner = new CmsSigner(SignParams_e.Certificate)
+            var cmsSigner = new CmsSigner(signParams.Certificate)
             {
                 SignedAttributes = { new Pkcs9SigningTime() },
                 DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1")
@@ -60,34 +60,34 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker.Podpisy
             return signedCms.Encode();
         }
 
-        static byte[] SignPdfFileImpl(SignParams_e SignParams_e)
-            => PdfSigner_e.SignPdfFile(SignParams_e, SignFileImpl, false);
+        static byte[] SignPdfFileImpl(SignParams_e signParams)
+            => PdfSigner_e.SignPdfFile(signParams, SignFileImpl, false);
 
-        static byte[] SignPdfFileWithSignImpl(SignParams_e SignParams_e)
-            => PdfSigner_e.SignPdfFile(SignParams_e, SignFileImpl, true);
+        static byte[] SignPdfFileWithSignImpl(SignParams_e signParams)
+            => PdfSigner_e.SignPdfFile(signParams, SignFileImpl, true);
 
-        static byte[] SignXadesImpl(SignParams_e SignParams_e)
+        static byte[] SignXadesImpl(SignParams_e signParams)
         {
             var doc = new XmlDocument
             {
                 PreserveWhitespace = true
             };
-            doc.LoadXml(Encoding.UTF8.GetString(SignParams_e.Data));
+            doc.LoadXml(Encoding.UTF8.GetString(signParams.Data));
 
-            new XadesSigner(doc, SignParams_e.Certificate).SignXmlDocument();
+            new XadesSigner(doc, signParams.Certificate).SignXmlDocument();
 
             return Encoding.UTF8.GetBytes(doc.OuterXml);
         }
 
-        static byte[] CalcSignXades256Impl(SignParams_e SignParams_e)
+        static byte[] CalcSignXades256Impl(SignParams_e signParams)
         {
             var doc = new XmlDocument
             {
                 PreserveWhitespace = true
             };
 
-            doc.LoadXml(Encoding.UTF8.GetString(SignParams_e.Data));
-            var signer = new XadesSigner256Ex(doc, SignParams_e.Certificate, "ds");
+            doc.LoadXml(Encoding.UTF8.GetString(signParams.Data));
+            var signer = new XadesSigner256Ex(doc, signParams.Certificate, "ds");
 
             return Encoding.UTF8.GetBytes(signer.CalculateSignature());
         }
