@@ -67,12 +67,11 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek
         /// </summary>
         public static string FormatujNazwePlik(string value)
         {
-            string _value = value;
-            _value = _value.Replace(" ", "_");
-            _value = _value.Replace("-", "_");
-            _value = _value.Replace("___", "_");
-            _value = _value.Replace("__", "_");
-            return _value;
+            value = value.Replace(" ", "_");
+            value = value.Replace("-", "_");
+            value = value.Replace("___", "_");
+            value = value.Replace("__", "_");
+            return value;
         }
 
         public static string KonwersjaDataTimeString(DateTime dt)

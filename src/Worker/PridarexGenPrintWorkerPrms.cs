@@ -27,20 +27,20 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker
         private void PrzypiszDefaultConfig(Context cx)
         {
             UstawieniaEnova ustawienie = new UstawieniaEnova(cx.Session);
-            var prop = (RodzajePrmsDeklaracje)cx[typeof(RodzajePrmsDeklaracje)];
-            if (prop == RodzajePrmsDeklaracje.PIT)
+            var rodzaj = (RodzajePrmsDeklaracje)cx[typeof(RodzajePrmsDeklaracje)];
+            if (rodzaj == RodzajePrmsDeklaracje.PIT)
             {
                 PodpiszPlikPdf = ustawienie.PIT.Szablon_Podpis;
                 SciezkaDoFolderu = ustawienie.PIT.Szablon_Folder;
                 HasloPlikPdf = ustawienie.PIT.Szablon_Haslo;
             }
-            else if (prop == RodzajePrmsDeklaracje.IMIR)
+            else if (rodzaj == RodzajePrmsDeklaracje.IMIR)
             {
                 PodpiszPlikPdf = ustawienie.IMIR.Szablon_Podpis;
                 SciezkaDoFolderu = ustawienie.IMIR.Szablon_Folder;
                 HasloPlikPdf = ustawienie.IMIR.Szablon_Haslo;
             }
-            else if (prop == RodzajePrmsDeklaracje.IFT)
+            else if (rodzaj == RodzajePrmsDeklaracje.IFT)
             {
                 PodpiszPlikPdf = ustawienie.IFT.Szablon_Podpis;
                 SciezkaDoFolderu = ustawienie.IFT.Szablon_Folder;

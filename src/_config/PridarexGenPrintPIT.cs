@@ -142,10 +142,10 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek._config
             // A missing resource makes this null, and the next line then throws outside the try
             // block.
             NamedStream nm = WczytajFileEmbeded(fileName);
-            StreamReader sr = new System.IO.StreamReader(nm.GetStream());
+            StreamReader sr = new StreamReader(nm.GetStream());
             string repxFile = sr.ReadToEnd();
 
-            string folder = Path.Combine(SciezkaSzablonowRepx, filePath);
+            string sciezka = Path.Combine(SciezkaSzablonowRepx, filePath);
             try
             {
                 var sp = base.Session.Login.StorageProvider;
@@ -162,7 +162,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek._config
                     }
                 }
 
-                System.IO.Stream s = sp.GetStreamWriter(folder, storageContext);
+                Stream s = sp.GetStreamWriter(sciezka, storageContext);
                 using (StreamWriter sw = new StreamWriter(s))
                 {
                     sw.Write(repxFile);
