@@ -42,13 +42,7 @@ namespace enova365.Pridarex.GeneratorWydrukPIT._dodatek.Worker.Podpisy
             signatureAppearance.PreClose(new NullValueDictionary<PdfName, int> { { PdfName.Contents, 32002 } });
 
 
-            var range = new MemoryStream();
-            var buffer = new byte[8192];
-            int read;
-            var data = signatureAppearance.RangeStream;
-
-            while ((read = data.Read(buffer, 0, buffer.Length)) > 0) range.Write(buffer, 0, read);
-            var sp = new SignParams_e(signCertificate, range.ToArray(), null);
+            var sp = new SignParams_e(signCertificate, Tools.ReadFully(signatureAppearance.RangeStream), null);
             var pkcs7 = signFile.Invoke(sp);
 
             // 16000 bytes is half the reserved space, as hex takes two characters per byte; a
